@@ -80,8 +80,10 @@ public class ReceiverTests : IDisposable
     public void BrokenOrBadUpdate_IsNotCommitted_AndReceiverGoesOn()
     {
         Assert.Null(Send(88, File("scenario/a.txt", "alpha")));  // cut inside the content
-        Assert.Equal((int)P2PShared.P2PStatusType.CompletedWithIssues, Send(int.MaxValue, ("scenario/b.txt", "beta", CommitterTests.Info("", "other").checksum)));
+        string outside = "../" + port + "-outside.txt";
+        Assert.Equal((int)P2PShared.P2PStatusType.CompletedWithIssues, Send(int.MaxValue, ("scenario/b.txt", "beta", CommitterTests.Info("", "other").checksum), File(outside, "gamma")));
 
         Assert.False(System.IO.File.Exists(Path.Combine(acquireDir, "scenario", "a.txt")));
+        Assert.False(System.IO.File.Exists(Path.Combine(acquireDir, outside + P2PShared.TMP_EXT)));
     }
 }
