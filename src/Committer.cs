@@ -120,7 +120,7 @@ namespace P2P
 
             foreach (string sf in manifestFolders)
             {
-                if (!sf.StartsWith(acquireDir) || !Directory.Exists(sf)) { continue; }
+                if (!IsInsideAcquireDir(sf) || !Directory.Exists(sf)) { continue; }
                 foreach (string fileName in Directory.EnumerateFiles(sf, "*.*", SearchOption.AllDirectories))
                 {
                     if (!fileName.EndsWith(P2PShared.TMP_EXT, StringComparison.OrdinalIgnoreCase) && !manifestPaths.Contains(fileName))
@@ -143,7 +143,7 @@ namespace P2P
 
             foreach (string sf in manifestFolders)
             {
-                if (!sf.StartsWith(acquireDir) || !Directory.Exists(sf)) { continue; }
+                if (!IsInsideAcquireDir(sf) || !Directory.Exists(sf)) { continue; }
                 foreach (string f in Directory.EnumerateFiles(sf, "*" + P2PShared.TMP_EXT, SearchOption.AllDirectories))
                 {
                     string liveFile = f.Substring(0, f.Length - P2PShared.TMP_EXT.Length);

@@ -103,6 +103,27 @@ public class CommitterTests : IDisposable
     }
 
     [Fact]
+    public void DeleteUnwantedFiles_SkipsManifestFolderThatClimbsOutOfAcquireFolder()
+    {
+        string outside = acquireDir.TrimEnd(Path.DirectorySeparatorChar) + "-outside";
+        string unlisted = Path.Combine(outside, "unlisted.txt");
+        Directory.CreateDirectory(outside);
+        File.WriteAllText(unlisted, "beta");
+        File.WriteAllText(unlisted + P2PShared.TMP_EXT, "beta");
+        try
+        {
+            List<string> folders = new List<string> { Path.Combine(acquireDir, "..", Path.GetFileName(outside)) };
+            Committer committer = new Committer(acquireDir, folders, new List<P2PShared.P2PFileInfo>(), 30, false, logger);
+            committer.DeleteUnwantedLiveFiles(DateTime.UtcNow.AddDays(31));
+            committer.DeleteUnwantedTempFiles(DateTime.UtcNow.AddDays(31));
+
+            Assert.True(File.Exists(unlisted));
+            Assert.True(File.Exists(unlisted + P2PShared.TMP_EXT));
+        }
+        finally { Directory.Delete(outside, true); }
+    }
+
+    [Fact]
     public void Run_OnlyNewerPlayer_KeepsNewerLivePlayer()
     {
         P2PShared.P2PFileInfo player = Stage(P2PShared.PLAYER_FILE, "old player");
