@@ -101,6 +101,8 @@ namespace P2P
                 else if (!liveOk && !tempOk)
                 {
                     logger.Log(AcquireAdvanced.Classes.Logger.LOG_GENERIC_ERROR, "Commit: Manifest file is not live and has no staged version to make live: " + manifestFile.fileNameFull);
+                    // A staged file with the wrong checksum must not be made live
+                    try { if (File.Exists(tempFile)) { File.Delete(tempFile); } } catch { logger.Log(AcquireAdvanced.Classes.Logger.LOG_GENERIC_ERROR, "Commit: Failed to delete unwanted file: " + tempFile); }
                     issueEncounted = true;
                 }
             }

@@ -72,6 +72,7 @@ public class CommitterTests : IDisposable
 
         Assert.Equal(P2PShared.P2PStatusType.CompletedWithIssues, committer.Run());
         Assert.NotEqual("", committer.commitNotes);
+        Assert.False(File.Exists(info.fileNameFull));
     }
 
     [Fact]
