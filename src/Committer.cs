@@ -73,14 +73,14 @@ namespace P2P
 
         public bool ValidateManifestFiles()
         {
-            bool issueEncounted = false;
+            bool issueEncountered = false;
 
             foreach (var manifestFile in manifestFiles)
             {
                 if (!IsInsideAcquireDir(manifestFile.fileNameFull))
                 {
                     logger.Log(AcquireAdvanced.Classes.Logger.LOG_GENERIC_ERROR, "Commit: Manifest file is outside the Acquire folder: " + manifestFile.fileNameFull);
-                    issueEncounted = true;
+                    issueEncountered = true;
                     continue;
                 }
                 string tempFile = manifestFile.fileNameFull + P2PShared.TMP_EXT;
@@ -103,16 +103,16 @@ namespace P2P
                     logger.Log(AcquireAdvanced.Classes.Logger.LOG_GENERIC_ERROR, "Commit: Manifest file is not live and has no staged version to make live: " + manifestFile.fileNameFull);
                     // A staged file with the wrong checksum must not be made live
                     try { if (File.Exists(tempFile)) { File.Delete(tempFile); } } catch { logger.Log(AcquireAdvanced.Classes.Logger.LOG_GENERIC_ERROR, "Commit: Failed to delete unwanted file: " + tempFile); }
-                    issueEncounted = true;
+                    issueEncountered = true;
                 }
             }
 
-            if (issueEncounted)
+            if (issueEncountered)
             {
                 AddCommitNote("Some manifest files were not live and had no staged version to make live.");
             }
 
-            return !issueEncounted;
+            return !issueEncountered;
         }
 
         public void DeleteUnwantedLiveFiles(DateTime now)
@@ -120,10 +120,10 @@ namespace P2P
             TimeSpan            limitTimeout   = TimeSpan.FromDays(deleteAfterDays);
             HashSet<string>     manifestPaths  = new HashSet<string>(manifestFiles.Select(f => f.fileNameFull), StringComparer.OrdinalIgnoreCase);
 
-            foreach (string sf in manifestFolders)
+            foreach (string manifestFolder in manifestFolders)
             {
-                if (!IsInsideAcquireDir(sf) || !Directory.Exists(sf)) { continue; }
-                foreach (string fileName in Directory.EnumerateFiles(sf, "*.*", SearchOption.AllDirectories))
+                if (!IsInsideAcquireDir(manifestFolder) || !Directory.Exists(manifestFolder)) { continue; }
+                foreach (string fileName in Directory.EnumerateFiles(manifestFolder, "*.*", SearchOption.AllDirectories))
                 {
                     if (!fileName.EndsWith(P2PShared.TMP_EXT, StringComparison.OrdinalIgnoreCase) && !manifestPaths.Contains(fileName))
                     {
@@ -143,16 +143,16 @@ namespace P2P
             // Delete uncommitted temp files that are older than deleteAfterDays
             TimeSpan limitTimeout = TimeSpan.FromDays(deleteAfterDays);
 
-            foreach (string sf in manifestFolders)
+            foreach (string manifestFolder in manifestFolders)
             {
-                if (!IsInsideAcquireDir(sf) || !Directory.Exists(sf)) { continue; }
-                foreach (string f in Directory.EnumerateFiles(sf, "*" + P2PShared.TMP_EXT, SearchOption.AllDirectories))
+                if (!IsInsideAcquireDir(manifestFolder) || !Directory.Exists(manifestFolder)) { continue; }
+                foreach (string tempFile in Directory.EnumerateFiles(manifestFolder, "*" + P2PShared.TMP_EXT, SearchOption.AllDirectories))
                 {
-                    string liveFile = f.Substring(0, f.Length - P2PShared.TMP_EXT.Length);
+                    string liveFile = tempFile.Substring(0, tempFile.Length - P2PShared.TMP_EXT.Length);
                     if (!manifestFiles.Any(f => f.fileNameFull.Equals(liveFile, StringComparison.OrdinalIgnoreCase)))
                     {
-                        DateTime ctime = File.GetCreationTimeUtc(f);
-                        if (now - ctime > limitTimeout) { try { File.Delete(f); } catch { } }
+                        DateTime ctime = File.GetCreationTimeUtc(tempFile);
+                        if (now - ctime > limitTimeout) { try { File.Delete(tempFile); } catch { } }
                     }
                 }
             }
@@ -200,8 +200,7 @@ namespace P2P
                 Acquire.PlayerInterface.Quit(true, true);
                 RetryUncopiedFiles(false);
             }
-            bool retried = RetryUncopiedFiles(true);
-            return retried && allInside;
+            return RetryUncopiedFiles(true) && allInside;
         }
 
         public bool RetryUncopiedFiles(bool onReboot)
