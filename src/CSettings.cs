@@ -11,14 +11,13 @@ namespace P2P
 
         public CSettings()
         {
-            string? assemblyName = Assembly.GetExecutingAssembly().Location;
-            assemblyName = Path.ChangeExtension(assemblyName, ".xml");
-            if (File.Exists(assemblyName))
+            string settingsFile = Path.ChangeExtension(Assembly.GetExecutingAssembly().Location, ".xml");
+            if (File.Exists(settingsFile))
             {
                 XmlDocument xml = new XmlDocument();
                 try
                 {
-                    xml.Load(assemblyName);
+                    xml.Load(settingsFile);
                     XmlElement? settings = xml["settings"];
                     if (settings != null)
                     {
