@@ -61,7 +61,7 @@ public class ReceiverTests : IDisposable
         }
     }
 
-    private static (string, string, string) File(string path, string content)
+    private static (string, string, string) UpdateFile(string path, string content)
     {
         return (path, content, CommitterTests.Info(path, content).checksum);
     }
@@ -69,21 +69,21 @@ public class ReceiverTests : IDisposable
     [Fact]
     public void Update_IsStagedAndCommitted()
     {
-        Assert.Equal((int)P2PShared.P2PStatusType.UpToDate, Send(int.MaxValue, File("scenario/a.txt", "alpha"), File("scenario/sub/b.acq", "beta")));
+        Assert.Equal((int)P2PShared.P2PStatusType.UpToDate, Send(int.MaxValue, UpdateFile("scenario/a.txt", "alpha"), UpdateFile("scenario/sub/b.acq", "beta")));
 
-        Assert.Equal("alpha", System.IO.File.ReadAllText(Path.Combine(acquireDir, "scenario", "a.txt")));
-        Assert.Equal("beta", System.IO.File.ReadAllText(Path.Combine(acquireDir, "scenario", "sub", "b.acq")));
+        Assert.Equal("alpha", File.ReadAllText(Path.Combine(acquireDir, "scenario", "a.txt")));
+        Assert.Equal("beta", File.ReadAllText(Path.Combine(acquireDir, "scenario", "sub", "b.acq")));
         Assert.Empty(Directory.GetFiles(acquireDir, "*" + P2PShared.TMP_EXT, SearchOption.AllDirectories));
     }
 
     [Fact]
     public void BrokenOrBadUpdate_IsNotCommitted_AndReceiverGoesOn()
     {
-        Assert.Null(Send(88, File("scenario/a.txt", "alpha")));  // cut inside the content
+        Assert.Null(Send(88, UpdateFile("scenario/a.txt", "alpha")));  // cut inside the content
         string outside = "../" + port + "-outside.txt";
-        Assert.Equal((int)P2PShared.P2PStatusType.CompletedWithIssues, Send(int.MaxValue, ("scenario/b.txt", "beta", CommitterTests.Info("", "other").checksum), File(outside, "gamma")));
+        Assert.Equal((int)P2PShared.P2PStatusType.CompletedWithIssues, Send(int.MaxValue, ("scenario/b.txt", "beta", CommitterTests.Info("", "other").checksum), UpdateFile(outside, "gamma")));
 
-        Assert.False(System.IO.File.Exists(Path.Combine(acquireDir, "scenario", "a.txt")));
-        Assert.False(System.IO.File.Exists(Path.Combine(acquireDir, outside + P2PShared.TMP_EXT)));
+        Assert.False(File.Exists(Path.Combine(acquireDir, "scenario", "a.txt")));
+        Assert.False(File.Exists(Path.Combine(acquireDir, outside + P2PShared.TMP_EXT)));
     }
 }
